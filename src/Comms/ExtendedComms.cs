@@ -1,0 +1,9 @@
+using System;
+
+namespace Janus.Comms
+{
+    internal interface ExtendedCommsInterface : CommsInterface, IDisposable
+    {
+        void SendData(Object msg);
+    }
+}

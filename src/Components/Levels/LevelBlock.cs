@@ -1,0 +1,6 @@
+using Janus.Utils;
+
+namespace Janus.Components
+{
+    public delegate void LevelCallback(float level);
+}
