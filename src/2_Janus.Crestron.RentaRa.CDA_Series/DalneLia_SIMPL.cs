@@ -469,7 +469,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
                 DBG.d("_numZones" + this._numZones);
                 DBG.d("_zoneVolume count " + _zoneVolume.Length);
                 _zoneVolume[output-1].Level = value;
-                _zoneVolume[output-1].UpdateLevelToActualValue(value);
+                _zoneVolume[output-1].UpdateLevelToActualValue(_zoneVolume[output-1].Level);
             }
             catch (Exception err)
             {

@@ -37,7 +37,7 @@ namespace Janus.Comms
         string getBody();
     }
 
-    public interface HttpCommsInterface
+    public partial interface HttpCommsInterface
     {
         void Connect();
         void Disconnect();

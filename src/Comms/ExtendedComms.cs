@@ -2,7 +2,7 @@ using System;
 
 namespace Janus.Comms
 {
-    internal interface ExtendedCommsInterface : CommsInterface, IDisposable
+    public interface ExtendedCommsInterface : CommsInterface, IDisposable
     {
         void SendData(Object msg);
     }

@@ -54,7 +54,7 @@ namespace Janus.Discovery
                 _discoveryOn = true;
                 MSearch();
             }
-            else if (Socket.J_SocketStatus.UNKNOWN == status)
+            else if (Socket.J_SocketStatus.DISCONNECTED == status)
             {
                 _discoveryOn = false;
 

@@ -4,8 +4,6 @@ using Crestron.SimplSharp.CrestronSockets;
 using Crestron.SimplSharp.Cryptography;
 using Crestron.SimplSharp.Net.Https;
 using Janus.Debug;
-using Janus.Interfaces;
-using Janus.Stack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -32,8 +30,10 @@ debug settings predefined.
 
 namespace Janus.Comms
 {
+    using Crestron = global::Crestron;
+
     // Interface for an HTTP client suitable for acting as the network layer of a communications stack
-    public interface HttpCommsInterface : ExtendedCommsInterface
+    public partial interface HttpCommsInterface : ExtendedCommsInterface
     {
         /**
          * Perform an HTTP GET request.

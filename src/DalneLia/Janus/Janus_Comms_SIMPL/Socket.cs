@@ -1,5 +1,4 @@
 using Janus.Debug;
-using Janus.Json;
 using Janus.Utils;
 
 namespace Janus.Comms

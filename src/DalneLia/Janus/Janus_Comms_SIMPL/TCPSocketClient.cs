@@ -5,7 +5,6 @@ using System.Diagnostics;
 using Janus.Debug;
 using Crestron.SimplSharp;				// For Basic SIMPL# Classes
 using Crestron.SimplSharp.CrestronSockets;
-using Janus.Json;
 
 namespace Janus.Comms
 {	

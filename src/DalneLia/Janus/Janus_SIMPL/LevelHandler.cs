@@ -2,7 +2,6 @@ using System;
 
 using Janus.Debug;
 using Janus.Utils;
-using Janus.Json;
 using Janus.Timer;
 
 namespace Janus.Components

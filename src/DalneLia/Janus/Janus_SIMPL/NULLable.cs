@@ -54,4 +54,12 @@ namespace Janus.Utils
 			return (ushort) retValue;
 		}
 	}		
+	static class StringExtensions
+	{
+		// Extension form of Int.ParseOrNull
+		public static int? ParseOrNull(this string value)
+		{
+			return Int.ParseOrNull(value);
+		}
+	}
 }
