@@ -184,9 +184,16 @@ namespace Crestron.SimplSharp.Net.Http
                     all.Add(new KeyValuePair<string, string>("Content-Type", headers.ContentType));
                 foreach (KeyValuePair<string, string> header in all)
                 {
-                    message.Headers.Remove(header.Key);
-                    if (message.Headers.TryAddWithoutValidation(header.Key, header.Value))
+                    try
+                    {
+                        message.Headers.Remove(header.Key);
+                        message.Headers.TryAddWithoutValidation(header.Key, header.Value);
                         continue;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // a content header
+                    }
                     if (message.Content == null)
                         message.Content = new ByteArrayContent(new byte[0]);
                     message.Content.Headers.Remove(header.Key);
@@ -197,7 +204,7 @@ namespace Crestron.SimplSharp.Net.Http
                     var answer = new Answer();
                     answer.Code = (int)response.StatusCode;
                     answer.FirstLine = "HTTP/" + response.Version + " " + answer.Code + " " + response.ReasonPhrase;
-                    foreach (var header in response.Headers.Concat(response.Content.Headers))
+                    foreach (var header in response.Headers.NonValidated.Concat(response.Content.Headers.NonValidated))
                         answer.Headers.Add(new KeyValuePair<string, string>(header.Key, string.Join(", ", header.Value)));
                     answer.Body = response.Content.ReadAsByteArrayAsync().Result;
                     return answer;
