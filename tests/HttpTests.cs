@@ -159,17 +159,18 @@ namespace Janus.Tests
         [Fact]
         public void HttpsClientTalksToAServerWithAnUncheckedCertificate()
         {
-            using (var peer = new TlsPeer(stream =>
-            {
-                string request = TlsPeer.ReadHead(stream);
-                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\n" +
-                    (request.StartsWith("GET /tls ") ? "secured" : "unknown"));
-                stream.Write(answer, 0, answer.Length);
-            }))
+            using (var peer = new StreamPeer(true))
             {
                 var client = new HTTPSClient();
                 client.Initialise("application/json");
-                Assert.Equal("secured", client.GetRequest("https://localhost:" + peer.Port + "/tls", null));
+                Task<string> answer = Task.Run(() => client.GetRequest("https://localhost:" + peer.Port + "/tls", null));
+                using (System.IO.Stream stream = peer.Accept())
+                {
+                    Assert.StartsWith("GET /tls HTTP/1.1", StreamPeer.ReadHead(stream));
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\nsecured");
+                    stream.Write(reply, 0, reply.Length);
+                }
+                Assert.Equal("secured", answer.Result);
             }
         }
     }

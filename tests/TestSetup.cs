@@ -65,55 +65,42 @@ namespace Janus.Tests
     using System.Security.Cryptography.X509Certificates;
     using System.Threading.Tasks;
 
-    /// <summary>A loopback TLS server with a self-signed certificate; each connection is served by the test's code.</summary>
-    sealed class TlsPeer : IDisposable
+    /// <summary>A loopback TCP server, with TLS and a self-signed certificate when asked; the test takes each connection's stream.</summary>
+    sealed class StreamPeer : IDisposable
     {
         public readonly int Port;
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly X509Certificate2 _certificate;
 
-        public TlsPeer(Action<SslStream> serve)
+        public StreamPeer(bool tls)
         {
-            using (RSA key = RSA.Create(2048))
+            if (tls)
             {
-                var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-                Certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+                using (RSA key = RSA.Create(2048))
+                {
+                    var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+                    _certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+                }
             }
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            Task.Run(() =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try
-                    {
-                        client = _listener.AcceptTcpClient();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    Task.Run(() =>
-                    {
-                        using (client)
-                        using (var ssl = new SslStream(client.GetStream()))
-                        {
-                            try
-                            {
-                                ssl.AuthenticateAsServer(Certificate);
-                                serve(ssl);
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
-                    });
-                }
-            });
         }
 
-        public X509Certificate2 Certificate { get; private set; }
+        /// <summary>Waits for the next connection.</summary>
+        public System.IO.Stream Accept()
+        {
+            Task<TcpClient> accept = _listener.AcceptTcpClientAsync();
+            if (!accept.Wait(10000))
+                throw new TimeoutException("no connection");
+            System.IO.Stream stream = accept.Result.GetStream();
+            stream.ReadTimeout = 10000;
+            if (_certificate == null)
+                return stream;
+            var ssl = new SslStream(stream);
+            ssl.AuthenticateAsServer(_certificate);
+            return ssl;
+        }
 
         /// <summary>Reads up to the blank line that ends a request's head.</summary>
         public static string ReadHead(System.IO.Stream stream)

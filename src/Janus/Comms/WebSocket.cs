@@ -668,7 +668,7 @@ namespace Janus.Comms
                                             _secondaryBuffer[_posInSecondaryBuffer] = _rxBuffer[j];
                                             if (true == needsXor)
                                             {
-                                                _secondaryBuffer[_posInSecondaryBuffer] = (byte)(_secondaryBuffer[k] ^ xorKey[k % 4]);
+                                                _secondaryBuffer[_posInSecondaryBuffer] = (byte)(_secondaryBuffer[_posInSecondaryBuffer] ^ xorKey[k % 4]);
                                             }
                                             _posInSecondaryBuffer++;
                                         }
