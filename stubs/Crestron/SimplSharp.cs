@@ -151,5 +151,26 @@ namespace Crestron.SimplSharp
 
 // .NET's System.IO, System.Security.Cryptography and System.Xml.Linq do this work: the build imports them.
 namespace Crestron.SimplSharp.CrestronIO { }
-namespace Crestron.SimplSharp.Cryptography { }
 namespace Crestron.SimplSharp.CrestronXmlLinq { }
+
+namespace Crestron.SimplSharp.Cryptography
+{
+    /// <summary>
+    /// The SDK's CryptoStream lets FlushFinalBlock be called once the writer on it has closed it, as
+    /// CrestronCryptoUtility.cs does; .NET's throws. The build names this one CryptoStream.
+    /// </summary>
+    public class CryptoStream : System.Security.Cryptography.CryptoStream
+    {
+        public CryptoStream(System.IO.Stream stream, System.Security.Cryptography.ICryptoTransform transform,
+            System.Security.Cryptography.CryptoStreamMode mode)
+            : base(stream, transform, mode)
+        {
+        }
+
+        public new void FlushFinalBlock()
+        {
+            if (!HasFlushedFinalBlock)
+                base.FlushFinalBlock();
+        }
+    }
+}

@@ -57,6 +57,7 @@ namespace Janus.Persist
 					if (!g_lockers.TryGetValue(storeName, out ld))
 					{
 						ld = new LockData(storeName);
+						g_lockers.Add(storeName, ld);
 					}
 					ld._refCount++;
 				}
@@ -277,7 +278,8 @@ namespace Janus.Persist
 			private string _current;
 			internal DSEnumerator(TSDictionary<string, string> conn)
 			{
-				_reader = conn.Keys.GetEnumerator();
+				using (var keys = conn.Keys) // the collection's own lock is let go; the enumerator keeps one until disposed
+					_reader = keys.GetEnumerator();
 				_current = null;
 			}
 			#region IEnumerator<string> Members
