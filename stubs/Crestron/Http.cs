@@ -61,50 +61,68 @@ namespace Crestron.SimplSharp.Net.Http
             Values.Add(new KeyValuePair<string, string>(name, value));
         }
 
+        protected virtual HttpHeader MakeHeader(string name, string value)
+        {
+            return new HttpHeader(name, value);
+        }
+
         public IEnumerator GetEnumerator()
         {
-            return Values.Select(pair => new HttpHeader(pair.Key, pair.Value)).GetEnumerator();
+            return Values.Select(pair => MakeHeader(pair.Key, pair.Value)).GetEnumerator();
         }
     }
 
-    public class HttpClientRequest
+    /// <summary>What the Http and Https requests share.</summary>
+    public abstract class ClientRequest<TRequestType, THeaders> where THeaders : HttpHeaders, new()
     {
-        public HttpClientRequest()
+        protected ClientRequest()
         {
-            Header = new HttpHeaders();
+            Header = new THeaders();
         }
 
         public UrlParser Url { get; set; }
 
-        public RequestType RequestType { get; set; }
+        public TRequestType RequestType { get; set; }
 
         public byte[] ContentBytes { get; set; }
 
         public string ContentString { get; set; }
 
-        public HttpHeaders Header { get; private set; }
+        public THeaders Header { get; private set; }
     }
 
-    public class HttpClientResponse
+    /// <summary>What the Http and Https responses share.</summary>
+    public abstract class ClientResponse<THeaders> where THeaders : HttpHeaders, new()
     {
-        internal HttpClientResponse(HttpTransport.Answer answer)
+        internal ClientResponse(HttpTransport.Answer answer)
         {
             Code = answer.Code;
             ContentBytes = answer.Body;
-            Header = new HttpHeaders();
+            Header = new THeaders();
             Header.FirstHeader = answer.FirstLine;
             Header.Values.AddRange(answer.Headers);
         }
 
         public int Code { get; private set; }
 
-        public HttpHeaders Header { get; private set; }
+        public THeaders Header { get; private set; }
 
         public byte[] ContentBytes { get; private set; }
 
         public string ContentString
         {
             get { return Encoding.UTF8.GetString(ContentBytes); }
+        }
+    }
+
+    public class HttpClientRequest : ClientRequest<RequestType, HttpHeaders>
+    {
+    }
+
+    public class HttpClientResponse : ClientResponse<HttpHeaders>
+    {
+        internal HttpClientResponse(HttpTransport.Answer answer) : base(answer)
+        {
         }
     }
 
@@ -118,7 +136,8 @@ namespace Crestron.SimplSharp.Net.Http
         public HttpClientResponse Response { get; private set; }
     }
 
-    public class HttpClient
+    /// <summary>What the Http and Https clients share: an error status is a response, a failure to reach the server throws.</summary>
+    public abstract class ClientBase
     {
         public string UserName { get; set; }
         public string Password { get; set; }
@@ -128,14 +147,22 @@ namespace Crestron.SimplSharp.Net.Http
         public int Timeout { get; set; }
         public bool TimeoutEnabled { get; set; }
 
-        /// <summary>Sends the request; an error status is a response, a failure to reach the server throws HttpException.</summary>
+        internal HttpTransport.Answer Send<TRequestType, THeaders>(ClientRequest<TRequestType, THeaders> request,
+            bool skipCertificateCheck) where THeaders : HttpHeaders, new()
+        {
+            return HttpTransport.Send(request.RequestType.ToString(), request.Url.ToString(), request.Header,
+                request.ContentBytes, request.ContentString, UserName, Password, UserAgent, Accept, KeepAlive,
+                TimeoutEnabled ? Timeout : 0, skipCertificateCheck);
+        }
+    }
+
+    public class HttpClient : ClientBase
+    {
         public HttpClientResponse Dispatch(HttpClientRequest request)
         {
             try
             {
-                return new HttpClientResponse(HttpTransport.Send(request.RequestType.ToString(), request.Url.ToString(),
-                    request.Header, request.ContentBytes, request.ContentString,
-                    UserName, Password, UserAgent, Accept, KeepAlive, TimeoutEnabled ? Timeout : 0, false));
+                return new HttpClientResponse(Send(request, false));
             }
             catch (Exception e)
             {
@@ -318,52 +345,22 @@ namespace Crestron.SimplSharp.Net.Https
         }
     }
 
-    public class HttpsHeaders : HttpHeaders, IEnumerable
+    public class HttpsHeaders : HttpHeaders
     {
-        public new IEnumerator GetEnumerator()
+        protected override HttpHeader MakeHeader(string name, string value)
         {
-            return Values.Select(pair => new HttpsHeader(pair.Key, pair.Value)).GetEnumerator();
+            return new HttpsHeader(name, value);
         }
     }
 
-    public class HttpsClientRequest
+    public class HttpsClientRequest : ClientRequest<RequestType, HttpsHeaders>
     {
-        public HttpsClientRequest()
-        {
-            Header = new HttpsHeaders();
-        }
-
-        public UrlParser Url { get; set; }
-
-        public RequestType RequestType { get; set; }
-
-        public byte[] ContentBytes { get; set; }
-
-        public string ContentString { get; set; }
-
-        public HttpsHeaders Header { get; private set; }
     }
 
-    public class HttpsClientResponse
+    public class HttpsClientResponse : ClientResponse<HttpsHeaders>
     {
-        internal HttpsClientResponse(HttpTransport.Answer answer)
+        internal HttpsClientResponse(HttpTransport.Answer answer) : base(answer)
         {
-            Code = answer.Code;
-            ContentBytes = answer.Body;
-            Header = new HttpsHeaders();
-            Header.FirstHeader = answer.FirstLine;
-            Header.Values.AddRange(answer.Headers);
-        }
-
-        public int Code { get; private set; }
-
-        public HttpsHeaders Header { get; private set; }
-
-        public byte[] ContentBytes { get; private set; }
-
-        public string ContentString
-        {
-            get { return Encoding.UTF8.GetString(ContentBytes); }
         }
     }
 
@@ -378,7 +375,7 @@ namespace Crestron.SimplSharp.Net.Https
     }
 
     /// <summary>The Https client; HostVerification and PeerVerification false skip the certificate checks.</summary>
-    public class HttpsClient
+    public class HttpsClient : ClientBase
     {
         public HttpsClient()
         {
@@ -386,13 +383,6 @@ namespace Crestron.SimplSharp.Net.Https
             PeerVerification = true;
         }
 
-        public string UserName { get; set; }
-        public string Password { get; set; }
-        public string UserAgent { get; set; }
-        public bool KeepAlive { get; set; }
-        public string Accept { get; set; }
-        public int Timeout { get; set; }
-        public bool TimeoutEnabled { get; set; }
         public bool HostVerification { get; set; }
         public bool PeerVerification { get; set; }
 
@@ -400,10 +390,7 @@ namespace Crestron.SimplSharp.Net.Https
         {
             try
             {
-                return new HttpsClientResponse(HttpTransport.Send(request.RequestType.ToString(), request.Url.ToString(),
-                    request.Header, request.ContentBytes, request.ContentString,
-                    UserName, Password, UserAgent, Accept, KeepAlive, TimeoutEnabled ? Timeout : 0,
-                    !HostVerification && !PeerVerification));
+                return new HttpsClientResponse(Send(request, !HostVerification && !PeerVerification));
             }
             catch (Exception e)
             {
