@@ -16,7 +16,7 @@ namespace Janus.Tests
         {
             _level.onOutputLevelChange = level => { lock (Wait.Sync) _output.Add(level); };
             _level.onFeedbackLevelChange = level => { lock (Wait.Sync) _feedback.Add(level); };
-            _level.LevelUpdateThrottleTime = 300;
+            _level.LevelUpdateThrottleTime = 1000;
         }
 
         [Fact]
