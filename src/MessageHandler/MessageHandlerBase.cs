@@ -313,6 +313,7 @@ namespace Janus.MessageHandler
                 StopTimer(ref _queueTimer);
                 _lstRetry.Clear();
                 _currentMessage = null;
+                _retriesFor = null; // the next send starts a fresh count, even for a message put back after a disconnect
                 if (_connected && _lstMessages.Count > 0)
                 {
                     next = _lstMessages[0];
