@@ -148,6 +148,13 @@ namespace Janus.Tests
 
             _discoverer.StopDiscovery();
             Assert.False(_discoverer.DiscoveryOn);
+
+            _discoverer.StartDiscovery("urn:schemas-upnp-org:device:MediaRenderer:1");
+            Assert.StartsWith("M-SEARCH * HTTP/1.1\r\n", _device.Receive());
+            _device.Answer("HTTP/1.1 200 OK\r\nLOCATION: " + _web.Url("/desc.xml") + "\r\n\r\n");
+            Assert.True(Wait.Until(() => found.Count == 2));
+            System.Threading.Thread.Sleep(200);
+            Assert.Equal(2, found.Count);
         }
     }
 }

@@ -127,11 +127,11 @@ namespace Janus.Tests
                     return "";
                 }
                 authorization = request.Headers["Authorization"];
-                response.AddHeader("Set-Cookie", "session_id=abc123; Path=/");
+                response.AddHeader("Set-Cookie", "session_id=YWJj==; Path=/");
                 return "welcome";
             };
             var client = new HTTPClient();
-            client.Initialise("admin", "pw");
+            client.Initialise("admin", "pw", "application/json");
 
             Assert.Equal("welcome", client.GetRequest(_peer.Url("/secure"), null));
             var fields = authorization.Substring("Digest ".Length).Split(',')
@@ -139,8 +139,9 @@ namespace Janus.Tests
             string ha1 = Md5("admin:amp:pw"), ha2 = Md5("GET:/secure");
             Assert.Equal(Md5(ha1 + ":n0nce:" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + ha2), fields["response"]);
 
-            Assert.Equal("with cookie", client.GetRequest(_peer.Url("/next"), new Dictionary<string, string> { { "Cookie", "theme=dark" } }));
-            Assert.Equal("theme=dark;session_id=abc123", _peer.Requests.Last().Headers["Cookie"]);
+            Assert.Equal("with cookie", client.PostRequest(_peer.Url("/next"), "{}", new Dictionary<string, string> { { "Cookie", "theme=dark" } }));
+            Assert.Equal("theme=dark;session_id=YWJj==", _peer.Requests.Last().Headers["Cookie"]);
+            Assert.Equal("application/json", _peer.Requests.Last().ContentType);
         }
 
         [Fact]

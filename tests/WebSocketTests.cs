@@ -30,6 +30,7 @@ namespace Janus.Tests
             stream = peer.Accept();
             string head = StreamPeer.ReadHead(stream);
             Assert.StartsWith("GET /socket HTTP/1.1\r\n", head);
+            Assert.Contains("\r\nHost: 127.0.0.1:" + peer.Port + "\r\n", head);
             Assert.Contains("\r\nX-Token: abc\r\n", head);
             Assert.Contains("\r\nUpgrade: websocket\r\n", head);
             Assert.Contains("\r\nSec-WebSocket-Version: 13\r\n", head);
@@ -93,8 +94,12 @@ namespace Janus.Tests
                 Assert.True(Wait.Until(() => _status.Contains("connected True")));
                 Assert.Contains("CONNECTED", _status);
 
-                ws.SendData(Encoding.ASCII.GetBytes("hello"));
-                Assert.Equal(Tuple.Create(0x81, "hello"), ReadFrame(stream));
+                // Free threads enough that sends made in a row could overtake one another
+                System.Threading.ThreadPool.SetMinThreads(16, 16);
+                for (int i = 1; i <= 20; i++)
+                    ws.SendData(Encoding.ASCII.GetBytes("seq" + i));
+                for (int i = 1; i <= 20; i++)
+                    Assert.Equal(Tuple.Create(0x81, "seq" + i), ReadFrame(stream));
 
                 string medium = new string('m', 200), large = new string('l', 300);
                 byte[] key = { 1, 2, 3, 4 };

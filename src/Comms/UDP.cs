@@ -74,6 +74,10 @@ namespace Janus.Comms
         {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
+            if (null != _client)
+            {
+                _client.Dispose();
+            }
             _client = new UDPServer(host, port, bufferSize);
 
             _client.EnableUDPServer();

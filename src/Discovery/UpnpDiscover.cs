@@ -75,6 +75,8 @@ namespace Janus.Discovery
         {
             DBG.i("Stopping discovery");
             udp.Disconnect();
+            udp.DataRX -= new Socket.J_SocketRXEventHandler(DataReceive);
+            udp.SocketStatusChange -= new Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
         }
         #endregion
 

@@ -35,6 +35,8 @@ namespace Crestron.SimplSharp.CrestronSockets
         public event SocketStatusChangeEventHandler SocketStatusChange;
 
         private readonly object _sync = new object();
+        private readonly object _writeSync = new object();
+        private Task _sending = Task.CompletedTask;
         private readonly string _host;
         private TcpClient _tcp;
         private System.IO.Stream _stream;
@@ -88,7 +90,8 @@ namespace Crestron.SimplSharp.CrestronSockets
                     {
                         _tcp = tcp;
                         _stream = stream;
-                        AddressClientConnectedTo = ((IPEndPoint)tcp.Client.RemoteEndPoint).Address.ToString();
+                        IPAddress address = ((IPEndPoint)tcp.Client.RemoteEndPoint).Address;
+                        AddressClientConnectedTo = (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();
                     }
                     SetStatus(SocketStatus.SOCKET_STATUS_CONNECTED);
                 }
@@ -131,8 +134,11 @@ namespace Crestron.SimplSharp.CrestronSockets
                 return SocketErrorCodes.SOCKET_NOT_CONNECTED;
             try
             {
-                stream.Write(data, 0, length);
-                stream.Flush();
+                lock (_writeSync)
+                {
+                    stream.Write(data, 0, length);
+                    stream.Flush();
+                }
                 return SocketErrorCodes.SOCKET_OK;
             }
             catch (Exception)
@@ -146,7 +152,10 @@ namespace Crestron.SimplSharp.CrestronSockets
         {
             if (_stream == null)
                 return SocketErrorCodes.SOCKET_NOT_CONNECTED;
-            Task.Run(() => callback((T)this, SendData(data, length) == SocketErrorCodes.SOCKET_OK ? length : 0));
+            // Writes go out in the order asked for, one at a time, as the processor's socket sends them
+            lock (_sync)
+                _sending = _sending.ContinueWith(previous =>
+                    callback((T)this, SendData(data, length) == SocketErrorCodes.SOCKET_OK ? length : 0), TaskScheduler.Default);
             return SocketErrorCodes.SOCKET_OK;
         }
 

@@ -359,6 +359,8 @@ namespace Janus.Comms
                 // Build a new request to avoid having to modify the parameter or cope with being
                 // reused in retries.
                 HTTPReq req = request.Copy();
+                if (ContentType != null && !req.Headers.ContainsKey("Content-Type"))
+                    req.Headers.Add("Content-Type", ContentType);
 
                 //set session id if we have one - existing content not cleared
                 if (SessionId != null)
@@ -454,7 +456,7 @@ namespace Janus.Comms
                 {
                     string cookie = response.Headers["Set-Cookie"];
                     Dictionary<String, String> cookieHeaders = cookie.Split(';')
-                                .Select(value => value.Split('='))
+                                .Select(value => value.Split(new char[] { '=' }, 2))
                                 .ToDictionary(pair => pair[0], pair => pair.Length>1?pair[1].Replace(" ",""):"");
                     // A session_id value present indicates session authentication
                     if (cookieHeaders.ContainsKey("session_id"))
