@@ -228,6 +228,16 @@ namespace Janus.Tests
                 _driver.DeviceOff();
                 Assert.Equal("Power 2 0", Last("Power 2"));
             }
+            using (var holder = new UdpClient(0)) // holds its port: a UDP socket there cannot be enabled
+            {
+                foreach (Janus.Comms.Socket udp in new Janus.Comms.Socket[] { new Janus.Comms.UDP(), new Janus.Comms.UDPBroadcast() })
+                {
+                    var states = new List<Janus.Comms.Socket.J_SocketStatus>();
+                    udp.SocketStatusChange += (socket, status) => states.Add(status);
+                    udp.ConnectTo("127.0.0.1", ((IPEndPoint)holder.Client.LocalEndPoint).Port);
+                    Assert.Equal(new[] { Janus.Comms.Socket.J_SocketStatus.DISCONNECTED }, states);
+                }
+            }
         }
     }
 }

@@ -60,6 +60,12 @@ namespace Janus.Tests
             new Janus.Debug.Debug("Janus.Rolling").v("kept for later");
             string text = Run("debug rolling print");
             Assert.Contains("V kept for later", text);
+
+            Run("debug subsystems *,rolling_trace_blocks=2;debug rolling on"); // 2 blocks of 1000 lines
+            for (int i = 0; i < 2500; i++)
+                new Janus.Debug.Debug("Janus.Rolling").v("line " + i + ".");
+            text = Run("debug rolling print");
+            Assert.InRange(text.IndexOf("line 1500."), 0, text.IndexOf("line 2400.")); // oldest first
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Janus.Comms;
@@ -123,7 +124,7 @@ namespace Janus.Tests
                 if (request.Headers["Authorization"] == null || !request.Headers["Authorization"].StartsWith("Digest"))
                 {
                     response.StatusCode = 401;
-                    response.AddHeader("WWW-Authenticate", "Digest realm=\"amp\",nonce=\"n0nce\",qop=\"auth\"");
+                    response.AddHeader("WWW-Authenticate", "Digest realm=\"amp\", nonce=\"bjBuY2U=\", qop=\"auth\"");
                     return "";
                 }
                 authorization = request.Headers["Authorization"];
@@ -133,11 +134,11 @@ namespace Janus.Tests
             var client = new HTTPClient();
             client.Initialise("admin", "pw", "application/json");
 
-            Assert.Equal("welcome", client.GetRequest(_peer.Url("/secure"), null));
+            Assert.Equal("welcome", client.PostRequest(_peer.Url("/secure"), "{}", null));
             var fields = authorization.Substring("Digest ".Length).Split(',')
                 .Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => f[0], f => f[1].Trim('"'));
-            string ha1 = Md5("admin:amp:pw"), ha2 = Md5("GET:/secure");
-            Assert.Equal(Md5(ha1 + ":n0nce:" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + ha2), fields["response"]);
+            string ha1 = Md5("admin:amp:pw"), ha2 = Md5("POST:/secure");
+            Assert.Equal(Md5(ha1 + ":bjBuY2U=:" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + ha2), fields["response"]);
 
             Assert.Equal("with cookie", client.PostRequest(_peer.Url("/next"), "{}", new Dictionary<string, string> { { "Cookie", "theme=dark" } }));
             Assert.Equal("theme=dark;session_id=YWJj==", _peer.Requests.Last().Headers["Cookie"]);
@@ -158,20 +159,40 @@ namespace Janus.Tests
         }
 
         [Fact]
-        public void HttpsClientTalksToAServerWithAnUncheckedCertificate()
+        public void HttpsClientTalksOnlyToAServerWithATrustedCertificate()
         {
             using (var peer = new StreamPeer(true))
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 var client = new HTTPSClient();
                 client.Initialise("application/json");
-                Task<string> answer = Task.Run(() => client.GetRequest("https://localhost:" + peer.Port + "/tls", null));
-                using (System.IO.Stream stream = peer.Accept())
+                string url = "https://localhost:" + peer.Port + "/tls", head = null;
+                Action serve = () =>
                 {
-                    Assert.StartsWith("GET /tls HTTP/1.1", StreamPeer.ReadHead(stream));
-                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\nsecured");
-                    stream.Write(reply, 0, reply.Length);
+                    using (System.IO.Stream stream = peer.Accept())
+                    {
+                        head = StreamPeer.ReadHead(stream);
+                        byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\nsecured");
+                        stream.Write(reply, 0, reply.Length);
+                    }
+                };
+                Task.Run(serve);
+                Assert.Null(client.GetRequest(url, null)); // the certificate is not trusted
+
+                store.Open(OpenFlags.ReadWrite);
+                X509Certificate2 trusted = X509CertificateLoader.LoadCertificate(peer.Certificate.RawData);
+                store.Add(trusted);
+                try
+                {
+                    Task<string> answer = Task.Run(() => client.GetRequest(url, null));
+                    serve();
+                    Assert.StartsWith("GET /tls HTTP/1.1", head);
+                    Assert.Equal("secured", answer.Result);
                 }
-                Assert.Equal("secured", answer.Result);
+                finally
+                {
+                    store.Remove(trusted);
+                }
             }
         }
     }

@@ -35,6 +35,10 @@ namespace Janus.Tests
             _level.UpdateLevelToActualValue(20); // no throttle: straight through
             Assert.Equal(20f, _feedback[2]);
 
+            _level.Level = 60; // no feedback this time
+            Assert.True(Wait.Until(() => _feedback.Count == 5));
+            Assert.Equal(60f, _level.Level);
+
             _level.FeedbackExpected = false;
             _level.Level = 30;
             Assert.Equal(30f, _level.Level);

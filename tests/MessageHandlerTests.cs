@@ -73,6 +73,16 @@ namespace Janus.Tests
             Assert.Equal(new[] { "ok A" }, _handler.Responses);
             Assert.Equal(new[] { "A", "B" }, _sent);
             _handler.Dispose();
+
+            var copy = (MessageItem)new MessageItem("A", null, BlockTagsType.NONE, 100, null, 1, 3) { InhibitTimer = true }.Clone();
+            Assert.True(copy.InhibitTimer && copy.Priority == 3);
+
+            var plain = new Janus.MessageHandler.MessageHandler(); // its OnHandleInput takes nothing
+            var serial = new J_SerialPort();
+            plain.Initialize(serial);
+            plain.OpenComms();
+            Assert.True(System.Threading.Tasks.Task.Run(() => serial.SimplRxSerialMessage("x")).Wait(2000));
+            plain.Dispose();
         }
 
         [Fact]

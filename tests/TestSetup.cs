@@ -70,7 +70,7 @@ namespace Janus.Tests
     {
         public readonly int Port;
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-        private readonly X509Certificate2 _certificate;
+        public readonly X509Certificate2 Certificate;
 
         public StreamPeer(bool tls)
         {
@@ -80,7 +80,7 @@ namespace Janus.Tests
                 {
                     var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-                    _certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+                    Certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
                 }
             }
             _listener.Start();
@@ -95,10 +95,10 @@ namespace Janus.Tests
                 throw new TimeoutException("no connection");
             System.IO.Stream stream = accept.Result.GetStream();
             stream.ReadTimeout = 10000;
-            if (_certificate == null)
+            if (Certificate == null)
                 return stream;
             var ssl = new SslStream(stream);
-            ssl.AuthenticateAsServer(_certificate);
+            ssl.AuthenticateAsServer(Certificate);
             return ssl;
         }
 

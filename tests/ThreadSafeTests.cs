@@ -28,6 +28,8 @@ namespace Janus.Tests
                 Assert.Equal(2 * Enumerable.Range(0, 2000).Sum(), values.Sum());
             Assert.True(dictionary.ContainsKey(10000 + 1999) && dictionary.Remove(10000 + 1999));
             Assert.False(dictionary.ContainsKey(10000 + 1999));
+            using (IEnumerator<KeyValuePair<int, int>> reader = dictionary.AsEnumerable().GetEnumerator())
+                Assert.False(Task.Run(() => dictionary[1] = 1).Wait(200)); // a write waits for a reader through IEnumerable too
         }
 
         [Fact]
@@ -49,6 +51,8 @@ namespace Janus.Tests
             Assert.Equal(4000, list.Count);
             Assert.Equal(2 * Enumerable.Range(0, 2000).Sum(), list.Sum());
             Assert.Equal(2, list.FindAll(v => v == 7).Count);
+            using (IEnumerator<int> reader = list.AsEnumerable().GetEnumerator())
+                Assert.False(Task.Run(() => list.Add(1)).Wait(200)); // a write waits for a reader through IEnumerable too
         }
     }
 }

@@ -93,6 +93,7 @@ namespace Janus.Tests
         {
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 9 }, StringHelpers.RangeToList("1,2,3-5,9"));
             Assert.Equal(new[] { 7 }, StringHelpers.RangeToList("7"));
+            Assert.Equal(new[] { 3, 4, 5 }, StringHelpers.RangeToList("3-5"));
             Assert.Equal(new[] { 1, 2, 3 }, StringHelpers.RangeToList("1,2,2,3"));
             Assert.Equal(new[] { 1 }, StringHelpers.RangeToList("5-3,1,-"));
             Assert.Empty(StringHelpers.RangeToList(null));

@@ -15,7 +15,9 @@ namespace Janus.Tests
         private readonly List<string> _rx = new List<string>();
         private int _pongs;
 
-        private WebSocket Open(StreamPeer peer, bool ssl, out Stream stream, string answer = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n")
+        private const string UPGRADE = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n";
+
+        private WebSocket Open(StreamPeer peer, bool ssl, out Stream stream, string answer = UPGRADE)
         {
             var ws = new WebSocket();
             ws.SSL = ssl;
@@ -34,7 +36,7 @@ namespace Janus.Tests
             Assert.Contains("\r\nX-Token: abc\r\n", head);
             Assert.Contains("\r\nUpgrade: websocket\r\n", head);
             Assert.Contains("\r\nSec-WebSocket-Version: 13\r\n", head);
-            Write(stream, Encoding.ASCII.GetBytes(answer));
+            Write(stream, Encoding.Latin1.GetBytes(answer));
             return ws;
         }
 
@@ -90,7 +92,7 @@ namespace Janus.Tests
             using (var peer = new StreamPeer(ssl))
             {
                 Stream stream;
-                WebSocket ws = Open(peer, ssl, out stream);
+                WebSocket ws = Open(peer, ssl, out stream, UPGRADE + Encoding.Latin1.GetString(Frame(0x81, "first"))); // in the same chunk
                 Assert.True(Wait.Until(() => _status.Contains("connected True")));
                 Assert.Contains("CONNECTED", _status);
 
@@ -109,8 +111,8 @@ namespace Janus.Tests
                 Write(stream, Frame(0x01, "frag", 7, key));
                 Write(stream, Frame(0x00, "ment", 7, new byte[] { 9, 8, 7, 6 }));
                 Write(stream, Frame(0x80, "ed", 7, key));
-                string[] expected = { "short", medium, large, "fragmented" };
-                Assert.True(Wait.Until(() => _received.Count == 4));
+                string[] expected = { "first", "short", medium, large, "fragmented" };
+                Assert.True(Wait.Until(() => _received.Count == 5));
                 Assert.Equal(expected, _received);
                 Assert.Equal(expected, _rx);
 
@@ -124,6 +126,12 @@ namespace Janus.Tests
                 Write(stream, Frame(0x88, ""));
                 Assert.True(Wait.Until(() => _status.Contains("connected False")));
                 Assert.False(ws.IsConnected);
+
+                ws.Connect(); // again, after the server closed
+                stream = peer.Accept();
+                StreamPeer.ReadHead(stream);
+                Write(stream, Encoding.ASCII.GetBytes(UPGRADE));
+                Assert.True(Wait.Until(() => _status.Count(s => s == "connected True") == 2));
                 ws.Dispose();
             }
         }

@@ -21,6 +21,9 @@ namespace Janus.Tests
             Assert.True(root.GetElement("device.missing.model").IsNull());
             Assert.Null(root.GetElement("device.missing").GetValueAsString());
             Assert.True(root.GetElement("device.missing").GetElement("model").IsNull());
+            Assert.Single(root.GetElement("device").GetElementList("info"));
+            Assert.Empty(root.GetElement("missing").GetElementList("info"));
+            Assert.Empty(root.GetElement("missing").GetElementList());
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace Janus.Utils
 			var numbers = new List<int>();
 			if (!String.IsNullOrEmpty(text))
 			{
-				if (text.Contains(","))
+				if (text.Contains(",") || text.Contains("-"))
 				{
 					var values = text.Split(',');
 					if (values != null)

@@ -44,7 +44,8 @@ namespace Janus.Comms
             if (_client != null)
             {
                 _client.DisconnectFromServer();
-                _client.Dispose();
+                if (_client != null)
+                    _client.Dispose();
             }
         }
 
@@ -128,7 +129,10 @@ namespace Janus.Comms
             else
             {
                 _client.DisconnectFromServer();
-                _client.ConnectToServerAsync(t => { });
+                if (_client != null)
+                    _client.ConnectToServerAsync(t => { });
+                else
+                    ConnectTo(host, port, bufferSize); // the disconnect disposed and released the client
             }
         }
 
@@ -213,6 +217,7 @@ namespace Janus.Comms
             {
                 sockStatus = J_SocketStatus.DISCONNECTED;
                 _client.Dispose();
+                _client = null;
             }
 
             Raise_SocketStatusChange(this, sockStatus);

@@ -294,7 +294,7 @@ namespace Janus.MessageHandler
                 bool handled = false;
                 bool success = true;
                 buf = _inputBuffer;
-                while (buf != null)
+                while (!String.IsNullOrEmpty(buf))
                 {
                     bool more = false;
                     bool thisHandled = false;

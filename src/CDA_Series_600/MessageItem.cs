@@ -77,8 +77,9 @@ namespace Janus.MessageHandler
         /// </summary>
         /// <param name="messageItem"></param>
         public MessageItem(MessageItem messageItem)
-            : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0)
+            : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, messageItem.Priority)
         {
+            InhibitTimer = messageItem.InhibitTimer;
         }
 
         /// <summary>

@@ -80,7 +80,11 @@ namespace Janus.Comms
             }
             _client = new UDPServer(host, port, bufferSize);
 
-            _client.EnableUDPServer();
+            if (SocketErrorCodes.SOCKET_OK != _client.EnableUDPServer())
+            {
+                Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
+                return;
+            }
 
             _client.ReceiveDataAsync(_onCrestronSocketReceive);
 

@@ -179,13 +179,13 @@ namespace Janus.Debug
     {
       if (_rtIndex != uint.MaxValue)
       {
-        // dump from the current block to the last block
-        for (uint i = _rtIndex; i < _rollingTraceBlocks; i++)
+        // dump from the block after the current one (the oldest) to the last block
+        for (uint i = _rtIndex + 1; i < _rollingTraceBlocks; i++)
         {
           _dumpRollingTraceBlock(i, filter);
         }
-        // dump the blocks before the current block
-        for (uint i = 0; i < _rtIndex; i++)
+        // dump the blocks up to and including the current block
+        for (uint i = 0; i <= _rtIndex; i++)
         {
           _dumpRollingTraceBlock(i, filter);
         }

@@ -40,6 +40,7 @@ namespace Crestron.SimplSharp.CrestronSockets
         private readonly string _host;
         private TcpClient _tcp;
         private System.IO.Stream _stream;
+        private bool _disposed;
 
         protected StreamClient(string host, int port, int bufferSize)
         {
@@ -71,6 +72,8 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes ConnectToServerAsync(Action<T> callback)
         {
+            if (_disposed)
+                throw new ObjectDisposedException(GetType().Name);
             lock (_sync)
             {
                 if (ClientStatus == SocketStatus.SOCKET_STATUS_CONNECTED)
@@ -184,6 +187,7 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public void Dispose()
         {
+            _disposed = true;
             Close(SocketStatus.SOCKET_STATUS_NO_CONNECT);
         }
     }
@@ -260,7 +264,15 @@ namespace Crestron.SimplSharp.CrestronSockets
             var udp = new UdpClient();
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             udp.EnableBroadcast = true;
-            udp.Client.Bind(new IPEndPoint(IPAddress.Any, PortNumber));
+            try
+            {
+                udp.Client.Bind(new IPEndPoint(IPAddress.Any, PortNumber));
+            }
+            catch (SocketException)
+            {
+                udp.Dispose();
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED; // the port is held by another socket
+            }
             _udp = udp;
             ServerStatus = SocketStatus.SOCKET_STATUS_CONNECTED;
             return SocketErrorCodes.SOCKET_OK;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Janus.ThreadSafe
 {
-    public class TSDictionary<K,V> : Dictionary<K,V>
+    public class TSDictionary<K,V> : Dictionary<K,V>, IEnumerable<KeyValuePair<K, V>>
     {
         Janus.Utils.Locker _locker = new Janus.Utils.Locker();
 
@@ -99,6 +99,16 @@ namespace Janus.ThreadSafe
         public new TSEnumerator GetEnumerator()
         {
             return new TSEnumerator(this);
+        }
+
+        IEnumerator<KeyValuePair<K, V>> IEnumerable<KeyValuePair<K, V>>.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public new bool Remove(K key)

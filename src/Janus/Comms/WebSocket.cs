@@ -312,6 +312,9 @@ namespace Janus.Comms
             {
                 DBG.v("Upgrade Response: \r\n" + _preNegotiatedBuffer);
 
+                // Where this chunk's bytes after the response start: frames may follow it in the same chunk
+                int rest = _preNegotiatedBuffer.IndexOf("\r\n\r\n") + 4 - (_preNegotiatedBuffer.Length - theData.Length);
+
                 // Basic check that our upgrade request worked
                 DBG.v("Upgrade response, deregister prenegotiated callbacks");
                 if (0 == _preNegotiatedBuffer.IndexOf("HTTP/1.1 101 Switching Protocols"))
@@ -331,6 +334,13 @@ namespace Janus.Comms
                     if (null != _onConnectionStatusChanged)
                     {
                         _onConnectionStatusChanged(true);
+                    }
+
+                    if (rest < theData.Length)
+                    {
+                        byte[] frames = new byte[theData.Length - rest];
+                        Array.Copy(theData, rest, frames, 0, frames.Length);
+                        RX(j_Socket, frames);
                     }
                 }
                 else { 

@@ -281,7 +281,7 @@ namespace Janus.Comms
             // and calculating the MD5 sum of the resulting string.
             byte[] hash2 = md.ComputeHash(
                 System.Text.Encoding.UTF8.GetBytes(
-                    "GET:" + rel_path));
+                    req.Method + ":" + rel_path));
 
             // Create a client nonce
             String cnonce = GenerateRandomNonce();
@@ -430,8 +430,8 @@ namespace Janus.Comms
                             authHeader = authHeader.Replace("Digest ","");
                             // Let's reduce this to a dictionary using LINQ craziness
                             Dictionary<String, String> challengeHeaders = authHeader.Split(',')
-                                .Select(value => value.Split('='))
-                                .ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
+                                .Select(value => value.Split(new[] { '=' }, 2))
+                                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Replace("\"", ""));
 
                             // Automatically build a new request including the X-WWW-Authentication header
                             req = response.CommsRequest.Request;
@@ -653,8 +653,8 @@ namespace Janus.Comms
             public CrestronClientHTTPS()
             {
                 _client = new HttpsClient();
-                _client.HostVerification = false;
-                _client.PeerVerification = false;
+                _client.HostVerification = true;
+                _client.PeerVerification = true;
             }
 
             public String UserName

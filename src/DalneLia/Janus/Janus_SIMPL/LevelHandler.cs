@@ -78,6 +78,7 @@ namespace Janus.Components
 					if( FeedbackExpected ) 
 					{
 						UpdateTimeRunning = true;
+						_holdingLevel = newLevel; // kept unless the device's feedback arrives before the timer ends
 						levelUpdateTimer.Start( LevelUpdateThrottleTime ); 
 					}
 					else 

@@ -58,7 +58,11 @@ namespace Janus.Comms
         {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
             _client = new UDPServer(host, port, bufferSize);
-            _client.EnableUDPServer();
+            if (SocketErrorCodes.SOCKET_OK != _client.EnableUDPServer())
+            {
+                Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
+                return;
+            }
             _client.ReceiveDataAsync(_onCrestronSocketReceive);
             Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
         }

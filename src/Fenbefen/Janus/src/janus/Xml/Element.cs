@@ -100,7 +100,12 @@ namespace Janus.Xml
 
 		public List<Element> GetElementList(string name)
 		{
-			return _element.Elements(name)
+			if (IsNull())
+			{
+				return new List<Element>();
+			}
+
+			return _element.Elements(_element.GetDefaultNamespace() + name)
 				.Select((xElement) => new Element(xElement))
 				.ToList();
 		}
@@ -112,6 +117,11 @@ namespace Janus.Xml
 		/// <returns></returns>
 		public List<Element> GetElementList()
 		{
+			if (IsNull())
+			{
+				return new List<Element>();
+			}
+
 			return _element.Elements()
 				.Select((xElement) => new Element(xElement))
 				.ToList();
