@@ -1,0 +1,6 @@
+using Crestron.SimplSharp;
+
+namespace Janus.Timer
+{
+    public delegate void TimerCallback(AsyncTimer firedBy);
+}
