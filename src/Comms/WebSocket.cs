@@ -631,7 +631,7 @@ namespace Janus.Comms
                         }
                         
                         // Decode frame
-                        int opCode = (int)(_rxBuffer[0] & 0x0F);
+                        int opCode = _rxBuffer[0] & 0x0F;
                         switch (opCode)
                         {
                             case 0x0:

@@ -32,7 +32,7 @@ namespace Janus.Crestron
             byte[] broadcast = new byte[bytes.Length]; 
 
             for (int i = 0; i < broadcast.Length; i++)
-                broadcast[i] = (byte)(bytes[i] | (maskBytes[i] ^ (byte)255));
+                broadcast[i] = (byte)(bytes[i] | (maskBytes[i] ^ 255));
 
             return new IPAddress(broadcast);
         }

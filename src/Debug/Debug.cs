@@ -287,25 +287,25 @@ namespace Janus.Debug
     // msg with single string
     public void msg(string msgText)
     {
-      msg((object)msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void msg(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
     }
 
     // msg with level and a single string
     public void msg(string msgText, uint level)
     {
-      msg((object)msgText, "", level, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", level, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void msg(string msgText, string subsystem, uint level)
     {
-      msg((object)msgText, subsystem, level, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, level, _MAX_DEBUG_LENGTH);
     }
     
     // msg with single string
@@ -424,19 +424,19 @@ namespace Janus.Debug
     // msg with single string
     public void e(string msgText)
     {
-      msg((object)msgText, "", LEVEL_ERROR, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_ERROR, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void e(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_ERROR, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_ERROR, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void e(string msgText, string subsystem, uint maxDebugLen)
     {
-      msg((object)msgText, subsystem, LEVEL_ERROR, maxDebugLen);
+      msg(msgText, subsystem, LEVEL_ERROR, maxDebugLen);
     }
 
     // msg with single string
@@ -460,19 +460,19 @@ namespace Janus.Debug
     // msg with single string
     public void w(string msgText)
     {
-      msg((object)msgText, "", LEVEL_WARNING, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_WARNING, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void w(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_WARNING, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_WARNING, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void w(string msgText, string subsystem, uint maxDebugLen)
     {
-      msg((object)msgText, subsystem, LEVEL_WARNING, maxDebugLen);
+      msg(msgText, subsystem, LEVEL_WARNING, maxDebugLen);
     }
 
     // msg with single string
@@ -496,19 +496,19 @@ namespace Janus.Debug
     // msg with single string
     public void i(string msgText)
     {
-      msg((object)msgText, "", LEVEL_INFO, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_INFO, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void i(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_INFO, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_INFO, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void i(string msgText, string subsystem, uint maxDebugLen)
     {
-      msg((object)msgText, subsystem, LEVEL_INFO, maxDebugLen);
+      msg(msgText, subsystem, LEVEL_INFO, maxDebugLen);
     }
 
     // msg with single string
@@ -532,19 +532,19 @@ namespace Janus.Debug
     // msg with single string
     public void d(string msgText)
     {
-      msg((object)msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void d(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void d(string msgText, string subsystem, uint maxDebugLen)
     {
-      msg((object)msgText, subsystem, LEVEL_DEBUG, maxDebugLen);
+      msg(msgText, subsystem, LEVEL_DEBUG, maxDebugLen);
     }
 
     // msg with single string
@@ -568,19 +568,19 @@ namespace Janus.Debug
     // msg with single string
     public void v(string msgText)
     {
-      msg((object)msgText, "", LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
+      msg(msgText, "", LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void v(string msgText, string subsystem)
     {
-      msg((object)msgText, subsystem, LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
+      msg(msgText, subsystem, LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
     }
 
     // msg with subsystem and a single string
     public void v(string msgText, string subsystem, uint maxDebugLen)
     {
-      msg((object)msgText, subsystem, LEVEL_VERBOSE, maxDebugLen);
+      msg(msgText, subsystem, LEVEL_VERBOSE, maxDebugLen);
     }
 
     // msg with single string

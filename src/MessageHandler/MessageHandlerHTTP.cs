@@ -94,7 +94,7 @@ namespace Janus.MessageHandler
             base.NetworkResponseReceived();
 
             // category of response
-            switch(((int)Math.Floor((double)statusCode / (double)100)))
+            switch((int)Math.Floor((double)statusCode / 100))
             {
                 case 1:
                 case 2:

@@ -125,7 +125,7 @@ namespace Janus.Persist
 					{
 						try
 						{
-							var json = (JObject) JObject.Parse(file.ReadToEnd());
+							var json = JObject.Parse(file.ReadToEnd());
 							using (_conn.Acquire())
 							{
 								foreach (var pair in json)

@@ -61,7 +61,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
             _parent = parent;
             PING_TIME_PERIOD = 0;               // do not send an ping.
             ENCODING = BYTE_ENCODING;
-            DEFERRED_CONNECT_TIME = (long)30000;      // 30 seconds to boot up
+            DEFERRED_CONNECT_TIME = 30000;      // 30 seconds to boot up
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
             this._zoneVolume    = new LevelHandler[numZones];
             this._initLevelHandlers();
 
-            SendConnStatus("DISCONNECTED", (ushort)0);
+            SendConnStatus("DISCONNECTED", 0);
             for (ushort i = 1; i <= _numZones; i++)
             {
                 // Passing oldConnected as true makes the initial off state reach PowerDelegate.
@@ -332,7 +332,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
                 AsyncTimer t = new AsyncTimer("Zone On Timer " + output);
                 _zoneOnTimer[output-1] = t;
                 t.Callback = _onZoneOnTimer;
-                t.CreateTimer(((int)2000));
+                t.CreateTimer(2000);
             }
             if (!_zonePower[output-1])
             {
@@ -379,7 +379,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
                     _stopWakeOnLANTimer();
                     _wakeOnLANTimer = new AsyncTimer("WOL Timer");
                     _wakeOnLANTimer.Callback = _onWakeOnLANTimer;
-                    _wakeOnLANTimer.CreateTimerWithRepeat((int)10000, (int)10000); // Send twice, it could be unreliable
+                    _wakeOnLANTimer.CreateTimerWithRepeat(10000, 10000); // Send twice, it could be unreliable
                     _wakeOnLAN.Wakeup();
                 }
             }
