@@ -265,8 +265,8 @@ namespace Janus.Comms
             String realm, String nonce, String qop)
         {
             // Get the host part of the URL (without http://)
-            Uri locuri = new Uri(req.Url);
-            String rel_path = locuri.AbsolutePath;
+            Uri uri = new Uri(req.Url);
+            String rel_path = uri.AbsolutePath;
 
             MD5 md = MD5.Create();
 
@@ -287,12 +287,12 @@ namespace Janus.Comms
             String cnonce = GenerateRandomNonce();
 
             // Generate the final digest hash
-            String nonce_1 = "00000001"; // nonce count - first request with this nonce
+            String nonceCount = "00000001"; // nonce count - first request with this nonce
             byte[] digest_hash = md.ComputeHash(
                 System.Text.Encoding.UTF8.GetBytes(
                     GetHexString(hash1) + ":"
                     + nonce + ":"
-                    + nonce_1 + ":"
+                    + nonceCount + ":"
                     + cnonce + ":"
                     + qop + ":"
                     + GetHexString(hash2)));
@@ -305,7 +305,7 @@ namespace Janus.Comms
                 new_hdrs.Add(kvp.Key, kvp.Value);
             }
             new_hdrs["Authorization"] = "Digest username=\"" + Username + "\",realm=\"" + realm
-                + "\",nonce=\"" + nonce + "\",uri=\"" + rel_path + "\",qop=\"" + qop + "\",nc=" + nonce_1
+                + "\",nonce=\"" + nonce + "\",uri=\"" + rel_path + "\",qop=\"" + qop + "\",nc=" + nonceCount
                 + ",cnonce=\"" + cnonce + "\",response=\"" + digest_str + "\"";
             new_hdrs["Xsess"] = "y";
 
@@ -588,24 +588,24 @@ namespace Janus.Comms
             if (message != null) switch (message.Method)
                 {
                     case "POST":
-                        string ok = PostRequest(message.Url, message.Data, message.Headers);
-                        if (ok != null && ok.Length > 0)
-                            _receivedEventHandler(Encoding.ASCII.GetBytes(ok));
+                        string postResponse = PostRequest(message.Url, message.Data, message.Headers);
+                        if (postResponse != null && postResponse.Length > 0)
+                            _receivedEventHandler(Encoding.ASCII.GetBytes(postResponse));
                         break;
                     case "PUT":
-                        string ok2 = PutRequest(message.Url, message.Data, message.Headers);
-                        if (ok2 != null && ok2.Length > 0)
-                            _receivedEventHandler(Encoding.ASCII.GetBytes(ok2));
+                        string putResponse = PutRequest(message.Url, message.Data, message.Headers);
+                        if (putResponse != null && putResponse.Length > 0)
+                            _receivedEventHandler(Encoding.ASCII.GetBytes(putResponse));
                         break;
                     case "GET":
-                        string ok3 = GetRequest(message.Url, message.Headers);
-                        if (ok3 != null && ok3.Length > 0)
-                            _receivedEventHandler(Encoding.ASCII.GetBytes(ok3));
+                        string getResponse = GetRequest(message.Url, message.Headers);
+                        if (getResponse != null && getResponse.Length > 0)
+                            _receivedEventHandler(Encoding.ASCII.GetBytes(getResponse));
                         break;
                     case "DELETE":
-                        string ok4 = DeleteRequest(message.Url, message.Headers);
-                        if (ok4 != null && ok4.Length > 0)
-                            _receivedEventHandler(Encoding.ASCII.GetBytes(ok4));
+                        string deleteResponse = DeleteRequest(message.Url, message.Headers);
+                        if (deleteResponse != null && deleteResponse.Length > 0)
+                            _receivedEventHandler(Encoding.ASCII.GetBytes(deleteResponse));
                         break;
                 }
         }

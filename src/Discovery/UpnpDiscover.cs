@@ -1,4 +1,4 @@
-#region INGest using directives
+#region Using directives
 using Janus;
 using Janus.Debug;
 using Janus.Timer;
@@ -162,9 +162,9 @@ namespace Janus.Discovery
                                 UpnpDevice upnpDevice = null;
                                 try
                                 {
-                                    Element deviceXmlR = Element.Parse(response);
+                                    Element root = Element.Parse(response);
 
-                                    Element device = deviceXmlR.GetElement("device");
+                                    Element device = root.GetElement("device");
 
                                     upnpDevice = new UpnpDevice();
                                     upnpDevice.DeviceType = device.GetElement("deviceType").GetValueAsString();

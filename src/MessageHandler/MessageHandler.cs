@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Janus.Debug;
-using Php = Crestron.SimplSharp;
+using Crestron.SimplSharp;
 using Janus.Comms;
 using Janus.Timer;
 
@@ -162,9 +162,9 @@ namespace Janus.MessageHandler
                 StartQueueTimer(msg.Timeout, msg.Retries);
             if (msg.Message.GetType() == typeof(byte[]))
             {
-                byte[] bimm = (byte[])msg.Message;
-                DBG.dbin("COMMS > ", bimm, "COMMS");
-                _comms.SendData(bimm);
+                byte[] bytes = (byte[])msg.Message;
+                DBG.dbin("COMMS > ", bytes, "COMMS");
+                _comms.SendData(bytes);
                 return;
             }
             if (msg.Message is HTTPMsg) // this is deprecated

@@ -104,14 +104,14 @@ namespace Janus.Utils
                     rijndaelManaged.GenerateKey();
 
                     PrintLog("key length " + rijndaelManaged.Key.Length);
-                    string base64EncodedString = Convert.ToBase64String(rijndaelManaged.Key);
-                    PrintLog("key  " + base64EncodedString);
-                    PrintLog("key length  " + base64EncodedString.Length);
+                    string base64EncodedKey = Convert.ToBase64String(rijndaelManaged.Key);
+                    PrintLog("key  " + base64EncodedKey);
+                    PrintLog("key length  " + base64EncodedKey.Length);
 
                     rijndaelManaged.GenerateIV();
-                    string base64EncodedString2 = Convert.ToBase64String(rijndaelManaged.IV);
-                    PrintLog("IV  " + base64EncodedString2);
-                    PrintLog("IV length  " + base64EncodedString2.Length);
+                    string base64EncodedIV = Convert.ToBase64String(rijndaelManaged.IV);
+                    PrintLog("IV  " + base64EncodedIV);
+                    PrintLog("IV length  " + base64EncodedIV.Length);
 
                     // Encrypt the string to an array of bytes.
                     byte[] encrypted = EncryptStringToBytes(original, rijndaelManaged.Key, rijndaelManaged.IV);

@@ -1,6 +1,6 @@
 using System;
 using Janus.Debug;
-using Php = Crestron.SimplSharp;                          // For Basic SIMPL# Classes
+using Crestron.SimplSharp;                          // For Basic SIMPL# Classes
 using Janus.MessageHandler;
 using Janus.Comms;
 using Janus.Timer;
