@@ -117,8 +117,7 @@ namespace Janus.Comms
                 broadcastAsBytes[i] = (byte)(ipAddressAsBytes[i] | ((~maskComponents[i]) & BYTE)); // combine network and subnet Values to make broadcast
             }
 
-            string broadCastHost                    = "";
-            broadCastHost                           = string.Format("{0}.{1}.{2}.{3}", broadcastAsBytes[0], broadcastAsBytes[1], 
+            string broadCastHost                    = string.Format("{0}.{1}.{2}.{3}", broadcastAsBytes[0], broadcastAsBytes[1], 
                 broadcastAsBytes[2], broadcastAsBytes[3]);
 
             DBG.i(string.Format("WakeOnLAN:_getBroadcastIP()  {0} === {1} === {2}", ipaddress, subnet, broadCastHost));

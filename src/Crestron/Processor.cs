@@ -51,9 +51,7 @@ namespace Janus.Crestron
         {
             IPAddress address = IPAddress.Parse(ipAddress);
             byte[] addressBytes = address.GetAddressBytes();
-            UInt32 ret = addressBytes[0];
-
-            return ret;
+            return addressBytes[0];
         }
 
         public static string IAddress
