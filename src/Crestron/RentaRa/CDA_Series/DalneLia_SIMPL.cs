@@ -104,7 +104,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
                 // to benefit from closure
                 ushort output = (ushort)i;
 
-                _zoneVolume[output] = new LevelHandler(0, 100);
+                _zoneVolume[output] = new LevelHandler((float)Volume.MIN, (float)Volume.MAX);
 
                 _zoneVolume[output].onOutputLevelChange = delegate(float level)
                 { DBG.d("_volume.onOutputLevelChange " + level);
@@ -479,7 +479,7 @@ namespace Janus.Crestron.RentaRa.CDA_Series
 
          private void _setVolume(ushort output, ushort value)
         {
-             if (value >= 0 && value <= 100)
+             if (value >= (int)Volume.MIN && value <= (int)Volume.MAX)
             {
                 JObject payload = new JObject();
                 payload["zone"] = output;
