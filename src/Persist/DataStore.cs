@@ -102,7 +102,7 @@ namespace Janus.Persist
 
 		private string _persistFile;
 		private Timer.AsyncTimer _writeTimer = new Timer.AsyncTimer("DataStore");
-		private ThreadSafe.TSDictionary<string, string> _conn = new ThreadSafe.TSDictionary<string, string>();
+		private ThreadSafe.TSDictionary<string, string> _values = new ThreadSafe.TSDictionary<string, string>();
 		private LockData _lockData;
 
 		public DataStore(string databasePath)
@@ -126,11 +126,11 @@ namespace Janus.Persist
 						try
 						{
 							var json = JObject.Parse(file.ReadToEnd());
-							using (_conn.Acquire())
+							using (_values.Acquire())
 							{
 								foreach (var pair in json)
 								{
-									_conn.Add(pair.Key, pair.Value.Value<string>());
+									_values.Add(pair.Key, pair.Value.Value<string>());
 								}
 							}
 						}
@@ -256,7 +256,7 @@ namespace Janus.Persist
 
 		public IEnumerator<string> GetEnumerator()
 		{
-			return new DSEnumerator(_conn);
+			return new DSEnumerator(_values);
 		}
 
 		#endregion
@@ -333,11 +333,11 @@ namespace Janus.Persist
 
 		public bool DeleteAll()
 		{
-			bool changed = _conn.Count > 0;
+			bool changed = _values.Count > 0;
 
-			using (_conn.Acquire())
+			using (_values.Acquire())
 			{
-				_conn.Clear();
+				_values.Clear();
 			}
 
 			if (changed)
@@ -351,12 +351,12 @@ namespace Janus.Persist
 		public bool DeleteValue(string name)
 		{
 			bool found;
-			using (_conn.Acquire())
+			using (_values.Acquire())
 			{
-				found = _conn.ContainsKey(name);
+				found = _values.ContainsKey(name);
 				if (found)
 				{
-					_conn.Remove(name);
+					_values.Remove(name);
 				}
 			}
 
@@ -370,16 +370,16 @@ namespace Janus.Persist
 
 		private bool _getValue<T>(string name, ref T value, _ParseValue<T> parser)
 		{
-			using (_conn.Acquire())
+			using (_values.Acquire())
 			{
-				if (!_conn.ContainsKey(name))
+				if (!_values.ContainsKey(name))
 				{
 					return false;
 				}
 
 				try
 				{
-					value = parser(_conn[name]);
+					value = parser(_values[name]);
 					return true;
 				}
 				catch (Exception)
@@ -438,9 +438,9 @@ namespace Janus.Persist
 
 		private void _setValue<T>(string name, T value)
 		{
-			_conn[name] = value.ToString();
+			_values[name] = value.ToString();
 
-			_conn[LAST_UPDATED] =
+			_values[LAST_UPDATED] =
 				((int) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds).ToString();
 
 			_scheduleWrite();
@@ -464,9 +464,9 @@ namespace Janus.Persist
 			var json = new JObject();
 
 			DBG.d("Persistent write locking data");
-			using (_conn.Acquire())
+			using (_values.Acquire())
 			{
-				foreach (var pair in _conn)
+				foreach (var pair in _values)
 				{
 					json[pair.Key] = pair.Value;
 				}

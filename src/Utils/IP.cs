@@ -83,12 +83,12 @@ namespace Janus.Utils {
     * @return		The normalized MAC Address
     */
     public static string normaliseMacAddress(string macAddress) {
-      string community = null;
+      string hexDigits = null;
       if (macAddress != null) {
         //remove all non-hex chars
-        community = NOT_HEXCHAR.Replace(macAddress, "");
-        if (community.Length == 12) {
-          macAddress = HEXPAIR_PATTERN.Replace(community.ToUpper(), "$&:").TrimEnd(':');
+        hexDigits = NOT_HEXCHAR.Replace(macAddress, "");
+        if (hexDigits.Length == 12) {
+          macAddress = HEXPAIR_PATTERN.Replace(hexDigits.ToUpper(), "$&:").TrimEnd(':');
         }
       }
 
