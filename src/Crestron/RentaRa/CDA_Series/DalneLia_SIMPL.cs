@@ -613,7 +613,11 @@ namespace Janus.Crestron.RentaRa.CDA_Series
         private void _createWOL()
         {
             if(_ipAddress != null && _macAddress != null && _subnet != null)
+            {
+                if (_wakeOnLAN != null)
+                    _wakeOnLAN.Dispose();
                 _wakeOnLAN = new WakeOnLAN(_macAddress, _ipAddress, _subnet, "");
+            }
         }
 
         //********************************************************************
