@@ -546,7 +546,8 @@ namespace Janus.Comms
         {
             HTTPReq req = new HTTPReq(type, url, headers);
             req.Body = postData;
-            return _sendRequest(req, 0, false, out UNUSED_HEADERS);
+            Dictionary<string, string> respHeaders;
+            return _sendRequest(req, 0, false, out respHeaders);
         }
 
         /*

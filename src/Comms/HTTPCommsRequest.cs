@@ -102,7 +102,7 @@ namespace Janus.Comms
             ICrestronClientResponse resp;
             try {
                 if (timeout > 0) {
-                    _client.Timeout = (timeout+500)/1000;
+                    _client.Timeout = Math.Max(1, (timeout+500)/1000);
                 } else {
                     // don't disable it as this can crash ssl requests
                     _client.Timeout = 60;

@@ -106,6 +106,13 @@ namespace Janus.Comms
 		{
 			DBG.d("TCP Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 			
+			if (_client != null && (host != _host || port != _port))
+			{
+				Dispose(); // a new address takes a new client
+				_client = null;
+			}
+			_host = host;
+			_port = port;
 			if (_client == null)
 			{
 				_client = new TCPClient(host, port, bufferSize);

@@ -57,6 +57,10 @@ namespace Janus.Comms
         public override void ConnectTo(string host, int port, int bufferSize)
         {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+            if (_client != null)
+            {
+                _client.Dispose();
+            }
             _client = new UDPServer(host, port, bufferSize);
             if (SocketErrorCodes.SOCKET_OK != _client.EnableUDPServer())
             {

@@ -74,14 +74,15 @@ namespace Janus.Comms
 
         public void UpdateSettings(string macAddress, string ipAddress, string subnet, string password)
         {
+            _ip = ipAddress;
+            _subnet = subnet;
+            MagicPacket = AssembleMagicPacket(macAddress, password);
             string broadcastIP = GetBroadcastIP(ipAddress, subnet);
             if (broadcastIP != BroadcastIP)
             {
                 BroadcastIP = broadcastIP;
                 _udpBroadcaster.ConnectTo(BroadcastIP, WOL_UDP_PORT, MagicPacket.Length);
             }
-
-            MagicPacket = AssembleMagicPacket(macAddress, password);
         }
 
         ///  GetBroadcastIP
@@ -191,7 +192,7 @@ namespace Janus.Comms
                 _udpBroadcaster.SendData(MagicPacket);
                 WolCount = WolCount - 1;
 
-                while(WolCount > 0)
+                if(WolCount > 0)
                 {
                     SendWOL();
                 }

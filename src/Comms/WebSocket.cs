@@ -344,17 +344,11 @@ namespace Janus.Comms
                     }
                 }
                 else { 
-                    // Actually disconnect the socket
+                    // Actually disconnect the socket, which raises our onConnectionStatusChanged event
                     DisconnectSocket();
 
                     // Raise our onSocketStatusChange in a DISCONNECTED state
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
-
-                    // Raise our onConnectionStatusChanged event
-                    if (null != _onConnectionStatusChanged)
-                    {
-                        _onConnectionStatusChanged(false);
-                    }
                 }
 
                 // Clear our buffer
@@ -482,7 +476,10 @@ namespace Janus.Comms
                 lenBytes[1] = (byte)(theData.Length >> 8);
                 lenBytes[2] = (byte)(theData.Length & 0xff);
             } else {
-                return new byte[0];
+                lenBytes = new byte[9];
+                lenBytes[0] = 0xff;
+                for (int n = 1; n < 9; n++)
+                    lenBytes[n] = (byte)((long)theData.Length >> (8 * (8 - n)));
             }
 
             System.Random rnd = new System.Random();
@@ -698,8 +695,11 @@ namespace Janus.Comms
                                 {
                                     DBG.v("ADTSB ping frame");
 
-                                    // Got Ping, respond immediately with Pong
-                                    byte[] payload = ToWebSocketPacket(toRet);
+                                    // Got Ping, respond immediately with Pong carrying the ping's data
+                                    byte[] ping = new byte[payloadLength];
+                                    for (int j = 0; j < payloadLength; j++)
+                                        ping[j] = (byte)(_rxBuffer[headerLength + j] ^ xorKey[j % 4]);
+                                    byte[] payload = ToWebSocketPacket(ping);
                                     payload[0] = 0x8A; // final fragment: pong
                                     TcpClient.SendDataASync(payload);
                                     toRet = new byte[0];

@@ -113,7 +113,11 @@ namespace Janus.Discovery
 		private void _timerCalledBack(AsyncTimer from)
 		{
 			DBG.d("Discovery timer callback " + from.GetHashCode());
-			_search();
+			using(_udpLocker.Acquire())
+			{
+				if(_udp != null)
+					_search();
+			}
 		}
 
 		private void _dataReceive(Socket socket, byte[] theData) 
