@@ -48,7 +48,7 @@ namespace Janus.Tests
             Add(poller, "repeat", Poller.PRIORITY_HIGH, Poller.POLL_REPEAT);
             Add(poller, "single", Poller.PRIORITY_HIGH, Poller.POLL_SINGLE);
             Add(poller, "disabled", Poller.PRIORITY_HIGH, Poller.POLL_DISABLE);
-            Assert.Equal("repeat,single,repeat,repeat,repeat", Next(poller, 8));
+            Assert.Equal("repeat,single,repeat,repeat,repeat,repeat,repeat,repeat", Next(poller, 8));
 
             Assert.True(poller.ChangeMessageRepeatMode("disabled", Poller.POLL_SINGLE));
             Assert.False(poller.ChangeMessageRepeatMode("unknown", Poller.POLL_SINGLE));

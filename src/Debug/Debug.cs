@@ -135,7 +135,7 @@ namespace Janus.Debug
         if (_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE)
         {
           _rtIndex++;  // new block
-          if (_rtIndex >= _rollingTraceBlocks)
+          if (_rtIndex >= _rollingTrace.Length)
           {
             _rtIndex = 0; // rollover       
           }
@@ -180,7 +180,7 @@ namespace Janus.Debug
       if (_rtIndex != uint.MaxValue)
       {
         // dump from the block after the current one (the oldest) to the last block
-        for (uint i = _rtIndex + 1; i < _rollingTraceBlocks; i++)
+        for (uint i = _rtIndex + 1; i < _rollingTrace.Length; i++)
         {
           _dumpRollingTraceBlock(i, filter);
         }
@@ -276,7 +276,7 @@ namespace Janus.Debug
     {
       if (BAD_STR_RE.IsMatch(str))
       {
-        return hexify(System.Text.Encoding.ASCII.GetBytes(str));
+        return hexify(Janus.Comms.Comms.BYTE_ENCODING.GetBytes(str));
       }
       else
       {

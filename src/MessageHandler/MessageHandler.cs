@@ -95,6 +95,7 @@ namespace Janus.MessageHandler
         protected override void Dispose(bool disposing)
         {
             DBG.d(this.ToString()+"#"+this.GetHashCode().ToString("X8")+".Dispose, _comms: "+_comms);
+            StopEchoTimer();
             if (_comms != null)
             {
                 _comms.onConnectionStatusChanged -= OnConnectionStatusChanged;

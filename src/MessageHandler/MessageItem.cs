@@ -178,7 +178,7 @@ namespace Janus.MessageHandler
         public MessageItem(object message, string tag,
                     BlockTagsType position, int timeout,
                     int retries, int priority)
-            : this(message, tag, position, timeout, null, retries, 0)
+            : this(message, tag, position, timeout, null, retries, priority)
         {
         }
 

@@ -438,7 +438,7 @@ namespace Janus.Persist
 
 		private void _setValue<T>(string name, T value)
 		{
-			_values[name] = value.ToString();
+			_values[name] = value == null ? null : value.ToString();
 
 			_values[LAST_UPDATED] =
 				((int) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds).ToString();

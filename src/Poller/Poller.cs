@@ -227,26 +227,34 @@ namespace Janus.Poller
 		}
 		public PollMessageItem GetNextPollMessage()
 		{
-			if(_messageInQueueToSend())
+			try
 			{
-				var myWeighting = (firstRun)?_initialWeighting:_standardWeighting;
-				if (_highPriorityMessageWaiting() && !this._addWeightedMessage(myWeighting))
+				_pollerLock.Lock();
+				if(_messageInQueueToSend())
 				{
-					weightedMessageReady = true;
-					return _getNextHighPriorityMessage();
+					var myWeighting = (firstRun)?_initialWeighting:_standardWeighting;
+					if (_highPriorityMessageWaiting() && !this._addWeightedMessage(myWeighting))
+					{
+						weightedMessageReady = true;
+						return _getNextHighPriorityMessage() ?? this.GetNextPollMessage(); // the rest of the queue was disabled
+					}
+					else if(_lowPriorityMessageWaiting())
+					{
+						weightedMessageReady = false;
+						return _getNextLowPriorityMessage() ?? this.GetNextPollMessage();
+					}
+					else
+					{
+						_resetQueue();
+						return (this.HighPriorityQueueCount() == 0 && this.LowPriorityQueueCount() == 0)?null:this.GetNextPollMessage();
+					}
 				}
-				else if(_lowPriorityMessageWaiting())
-				{
-					weightedMessageReady = false;
-					return _getNextLowPriorityMessage();
-				}
-				else
-				{
-					_resetQueue();
-					return (this.HighPriorityQueueCount() == 0 && this.LowPriorityQueueCount() == 0)?null:this.GetNextPollMessage();
-				}
+				return null;
 			}
-			return null;
+			finally
+			{
+				_pollerLock.Unlock();
+			}
 		}
 		private void _printPollMsg(PollMessageItem msg)
 		{

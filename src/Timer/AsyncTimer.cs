@@ -113,7 +113,7 @@ namespace Janus.Timer
 
         private void TimerCallback(object state)
         {
-            _running = false;
+            _running = _repeat > 0;
             if (Callback != null)
             {
                 DBG.v(Name + ": Calling timer callback ");

@@ -48,7 +48,7 @@ namespace Janus.Utils {
     * @return true if the address is valid
     */
     public static bool validateMacAddress(string macAddress) {
-      return validateMacAddress(macAddress, "[-:]?");
+      return validateMacAddress(macAddress, "") || validateMacAddress(macAddress, "-") || validateMacAddress(macAddress, ":");
     }
 
     /**

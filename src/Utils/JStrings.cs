@@ -31,7 +31,7 @@ public static string FormatSecondsAsHMMSS (long seconds)
 	}
 	else
 	{
-		duration = String.Format("{0:D}:{1:D2}:{2:D2}", span.Hours, span.Minutes, span.Seconds);
+		duration = String.Format("{0:D}:{1:D2}:{2:D2}", (int)span.TotalHours, span.Minutes, span.Seconds);
 	}
 	return duration;
 }

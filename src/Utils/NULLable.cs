@@ -32,7 +32,7 @@ namespace Janus.Utils
 		public static int? ParseOrNull(string value)
 		{
 			long? retValue = Long.ParseOrNull(value);
-			if (retValue == null)
+			if (retValue == null || retValue < int.MinValue || retValue > int.MaxValue)
 			{
 				return null;
 			}
@@ -46,7 +46,7 @@ namespace Janus.Utils
 		public static ushort? ParseOrNull(string value)
 		{
 			long? retValue = Long.ParseOrNull(value);
-			if (retValue == null)
+			if (retValue == null || retValue < ushort.MinValue || retValue > ushort.MaxValue)
 			{
 				return null;
 			}

@@ -53,7 +53,7 @@ namespace Janus.Utils
 				}
 			}
 
-			if (numbers.Count > 2)
+			if (numbers.Count > 1)
 			{
 				numbers = numbers.Distinct().ToList ();
 			}

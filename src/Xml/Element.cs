@@ -270,8 +270,7 @@ namespace Janus.Xml
 		{
 			if (IsNull()) return;
 
-			var attribute = new XAttribute(key, value);
-			_element.Add(attribute);
+			_element.SetAttributeValue(key, value);
 		}
 
 		public void SetValue(string key, Element value)
